@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.IO;
+using System.IO.Compression;
+
+namespace Core.Code
+{
+    /// <summary>
+    /// Packs files into one GZip stream as a custom sequence, not a zip archive: per file a 4-byte
+    /// name length, UTF-8 name, 4-byte content length, then the bytes.
+    /// </summary>
+    public static class ZipHelper
+    {
+        private const int DEF_BUFFER_SIZE = 4096;
+        private const int DEF_INT_LENGHT = 4;
+
+        public static void AddToZipArchive(string pathToZipFile, List<string> filesToAdd)
+        {
+            if (File.Exists(pathToZipFile))
+            {
+                // Deleted first because OpenOrCreate would keep trailing bytes of a longer older
+                // file.
+                File.Delete(pathToZipFile);
+            }
+            using (FileStream fileStream = File.Open(pathToZipFile, FileMode.OpenOrCreate))
+            {
+                using(GZipStream zipStream = new GZipStream(fileStream, CompressionMode.Compress))
+                {
+                    for (int i = 0; i < filesToAdd.Count; i++)
+                    {
+                        string file = filesToAdd[i];
+                        serializeFile(file, zipStream);
+                    }
+                }
+            }
+        }
+
+        public static void RetreiveFromZipArchive(string zipFileName, string directoryToExtractWhere)
+        {
+            if (!Directory.Exists(directoryToExtractWhere))
+            {
+                Directory.CreateDirectory(directoryToExtractWhere);
+            }
+            using (FileStream fileStream = new FileStream(zipFileName, FileMode.Open))
+            {
+                using (GZipStream zipStream = new GZipStream(fileStream, CompressionMode.Decompress))
+                {
+                    // Extracts at most two entries; further entries are ignored.
+                    for (int i = 0; i <= 1; i++)
+                    {
+                        parseFile(zipStream, directoryToExtractWhere);
+                    }
+                }
+            }
+        }
+
+        private static void serializeFile(string filePath, GZipStream zipStream)
+        {
+            byte[] bfName = Encoding.UTF8.GetBytes(Path.GetFileName(filePath).ToCharArray());
+            int len = bfName.Length;
+            // BitConverter uses machine byte order, so reader and writer must share it.
+            zipStream.Write(BitConverter.GetBytes(len), 0, DEF_INT_LENGHT);
+            zipStream.Write(bfName, 0, bfName.Length);
+
+            // Content length is stored as int, so files of 2 GB or more do not fit.
+            len = (int)(new FileInfo(filePath).Length);
+            zipStream.Write(BitConverter.GetBytes(len), 0, DEF_INT_LENGHT);
+
+            using (FileStream stream = new FileStream(filePath, FileMode.Open))
+            {
+                byte[] buffer = new byte[DEF_BUFFER_SIZE];
+
+                int readedLen = 0;
+                while ((readedLen = stream.Read(buffer, 0, buffer.Length)) != 0)
+                {
+                    zipStream.Write(buffer, 0, readedLen);
+                }
+            }
+        }
+
+        private static bool parseFile(GZipStream zipStream, string destinationDirectoryPath)
+        {
+            byte[] bufferLength = new byte[DEF_INT_LENGHT];
+            int len = zipStream.Read(bufferLength, 0, DEF_INT_LENGHT);
+            // Zero bytes read means the stream has ended and no entry follows.
+            if (len == 0)
+            {
+                return false;
+            }
+
+            int fileNameLength = BitConverter.ToInt32(bufferLength, 0);
+            byte[] bufferFileName = new byte[fileNameLength];
+            zipStream.Read(bufferFileName, 0, bufferFileName.Length);
+            string fileName = Encoding.UTF8.GetString(bufferFileName);
+
+            zipStream.Read(bufferLength, 0, DEF_INT_LENGHT);
+            int fileContentLength = BitConverter.ToInt32(bufferLength, 0);
+
+            // Rejects names that would leave the destination folder.
+            string destinationFilePath = getPathInsideDirectory(destinationDirectoryPath, fileName);
+
+            using (FileStream newFileStream = File.Create(destinationFilePath))
+            {
+                int remainByteCount = 0;
+                while (remainByteCount < fileContentLength)
+                {
+                    // Reads in chunks of at most 4096 bytes without passing the entry's stated
+                    // length into the next entry.
+                    byte[] buffer = new byte[Math.Min(DEF_BUFFER_SIZE, fileContentLength - remainByteCount)];
+                    int readedLen = zipStream.Read(buffer, 0, buffer.Length);
+                    if (readedLen == 0)
+                    {
+                        break;
+                    }
+                    newFileStream.Write(buffer, 0, readedLen);
+
+                    remainByteCount += readedLen;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Resolves fileName under directoryPath; throws when it escapes the folder or names the
+        /// folder itself (for example an empty name).
+        /// </summary>
+        private static string getPathInsideDirectory(string directoryPath, string fileName)
+        {
+            string basePath = Path.GetFullPath(string.IsNullOrEmpty(directoryPath) ? "." : directoryPath);
+            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            {
+                basePath += Path.DirectorySeparatorChar;
+            }
+            string fullPath = Path.GetFullPath(Path.Combine(basePath, fileName));
+            if (!fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase) || fullPath.Length == basePath.Length)
+            {
+                throw new IOException(string.Format("The archive entry ({0}) does not belong to the destination directory", fileName));
+            }
+            return fullPath;
+        }
+    }
+}
