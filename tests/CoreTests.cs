@@ -180,11 +180,6 @@ namespace Tests
 
     public class UsageLogTests
     {
-        private static string LogFile()
-        {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TransferSkypeHistory", "diagnostics.log");
-        }
-
         [Fact]
         public void AppendsEntriesWithEventBitsOredIn()
         {
@@ -197,15 +192,15 @@ namespace Tests
             writer.RegisterEvent(UsageLogWriter.EventTypes.BackupHistory);
             writer.RegisterEvent(UsageLogWriter.EventTypes.RestoreHistory);
             writer.UpdateUsageLog();
-            Assert.Equal("00001.03", File.ReadAllLines(LogFile())[0]);
+            Assert.Equal("00001.03", Sandbox.UsageLogLine());
 
             writer.AppendNewLogEntry();
-            Assert.Equal("00001.0303", File.ReadAllLines(LogFile())[0]);
+            Assert.Equal("00001.0303", Sandbox.UsageLogLine());
             writer.CurrentLogEntry = "ABC";
             Assert.Equal("00001.03AB", writer.GetActualUsageLog());
 
             writer.ClearUsageLog();
-            Assert.Equal("00001.", File.ReadAllLines(LogFile())[0]);
+            Assert.Equal("00001.", Sandbox.UsageLogLine());
         }
 
         [Fact]
@@ -216,7 +211,7 @@ namespace Tests
             UsageLogWriter.Instance.AppendNewLogEntry();
             UsageLogWriter.Instance.UpdateUsageLog();
             Assert.Equal(string.Empty, UsageLogWriter.Instance.GetActualUsageLog());
-            Assert.False(File.Exists(LogFile()));
+            Assert.False(File.Exists(Sandbox.UsageLogFile()));
         }
     }
 

@@ -16,11 +16,6 @@ namespace Tests
 {
     public class ProgramTests
     {
-        private static string LogLine()
-        {
-            return File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TransferSkypeHistory", "diagnostics.log"))[0];
-        }
-
         /// <summary>Runs Program.Main on the UI thread, then detaches the handlers it attached.</summary>
         private static void RunMain()
         {
@@ -50,7 +45,7 @@ namespace Tests
             {
                 Ui.WhenShown<WizardForm>(f =>
                 {
-                    logAtStart = LogLine();
+                    logAtStart = Sandbox.UsageLogLine();
                     icon = f.Icon;
                     UsageLogWriter.Instance.RegisterEvent(UsageLogWriter.EventTypes.BackupHistory);
                     f.Close();
@@ -59,7 +54,7 @@ namespace Tests
             });
             Assert.NotNull(icon);
             Assert.Equal("00001.00", logAtStart);
-            Assert.Equal("00001.01", LogLine());
+            Assert.Equal("00001.01", Sandbox.UsageLogLine());
         }
 
         [Fact]

@@ -100,6 +100,16 @@ namespace Tests
             return root;
         }
 
+        public static string UsageLogFile()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TransferSkypeHistory", "diagnostics.log");
+        }
+
+        public static string UsageLogLine()
+        {
+            return File.ReadAllLines(UsageLogFile())[0];
+        }
+
         /// <summary>Makes a desktop profile's main.db holding content; returns its path.</summary>
         public static string Profile(string login, string content)
         {
