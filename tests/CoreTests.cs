@@ -19,16 +19,37 @@ namespace Tests
         public void PacksFilesAndUnpacksThem()
         {
             string root = Sandbox.New();
-            string a = Path.Combine(root, "main.db"), b = Path.Combine(root, "other.txt");
+            string a = Path.Combine(root, "main.db"), b = Path.Combine(root, "other.txt"), c = Path.Combine(root, "third.txt");
             File.WriteAllBytes(a, Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray());
             File.WriteAllText(b, "second");
+            File.WriteAllText(c, "third");
             string zip = Path.Combine(root, "transfer.file");
 
-            ZipHelper.AddToZipArchive(zip, new List<string> { a, b });
+            ZipHelper.AddToZipArchive(zip, new List<string> { a, b, c });
             ZipHelper.RetreiveFromZipArchive(zip, Path.Combine(root, "out"));
 
             Assert.Equal(File.ReadAllBytes(a), File.ReadAllBytes(Path.Combine(root, "out", "main.db")));
             Assert.Equal("second", File.ReadAllText(Path.Combine(root, "out", "other.txt")));
+            Assert.Equal("third", File.ReadAllText(Path.Combine(root, "out", "third.txt")));
+        }
+
+        [Fact]
+        public void PacksAndUnpacksFilesThatAreOpenForReading()
+        {
+            string root = Sandbox.New();
+            string db = Path.Combine(root, "main.db"), zip = Path.Combine(root, "transfer.file");
+            File.WriteAllText(db, "history");
+
+            using (File.OpenRead(db))
+            {
+                ZipHelper.AddToZipArchive(zip, new List<string> { db });
+            }
+            using (File.OpenRead(zip))
+            {
+                ZipHelper.RetreiveFromZipArchive(zip, Path.Combine(root, "out"));
+            }
+
+            Assert.Equal("history", File.ReadAllText(Path.Combine(root, "out", "main.db")));
         }
 
         [Fact]

@@ -192,8 +192,11 @@ namespace Core.Code
             bool result = true;
             if ( CheckIfSkypeDbIsLocked(account.PhysicalPath) )
             {
-                CloseSkypeForm closeSkypeForm = new CloseSkypeForm(formCaption, icon, account);
-                System.Windows.Forms.DialogResult dialogResult = closeSkypeForm.ShowDialog();
+                System.Windows.Forms.DialogResult dialogResult;
+                using (CloseSkypeForm closeSkypeForm = new CloseSkypeForm(formCaption, icon, account))
+                {
+                    dialogResult = closeSkypeForm.ShowDialog();
+                }
                 if(dialogResult == System.Windows.Forms.DialogResult.OK)
                 {
                     result = TryToCloseSkype(account, formCaption, icon);

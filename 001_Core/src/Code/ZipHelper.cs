@@ -43,14 +43,13 @@ namespace Core.Code
             {
                 Directory.CreateDirectory(directoryToExtractWhere);
             }
-            using (FileStream fileStream = new FileStream(zipFileName, FileMode.Open))
+            using (FileStream fileStream = new FileStream(zipFileName, FileMode.Open, FileAccess.Read))
             {
                 using (GZipStream zipStream = new GZipStream(fileStream, CompressionMode.Decompress))
                 {
-                    // Extracts at most two entries; further entries are ignored.
-                    for (int i = 0; i <= 1; i++)
+                    // Extracts entries until the stream ends.
+                    while (parseFile(zipStream, directoryToExtractWhere))
                     {
-                        parseFile(zipStream, directoryToExtractWhere);
                     }
                 }
             }
@@ -68,7 +67,7 @@ namespace Core.Code
             len = (int)(new FileInfo(filePath).Length);
             zipStream.Write(BitConverter.GetBytes(len), 0, DEF_INT_LENGHT);
 
-            using (FileStream stream = new FileStream(filePath, FileMode.Open))
+            using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 byte[] buffer = new byte[DEF_BUFFER_SIZE];
 
@@ -83,7 +82,7 @@ namespace Core.Code
         private static bool parseFile(GZipStream zipStream, string destinationDirectoryPath)
         {
             byte[] bufferLength = new byte[DEF_INT_LENGHT];
-            int len = zipStream.Read(bufferLength, 0, DEF_INT_LENGHT);
+            int len = readFully(zipStream, bufferLength);
             // Zero bytes read means the stream has ended and no entry follows.
             if (len == 0)
             {
@@ -92,10 +91,10 @@ namespace Core.Code
 
             int fileNameLength = BitConverter.ToInt32(bufferLength, 0);
             byte[] bufferFileName = new byte[fileNameLength];
-            zipStream.Read(bufferFileName, 0, bufferFileName.Length);
+            readFully(zipStream, bufferFileName);
             string fileName = Encoding.UTF8.GetString(bufferFileName);
 
-            zipStream.Read(bufferLength, 0, DEF_INT_LENGHT);
+            readFully(zipStream, bufferLength);
             int fileContentLength = BitConverter.ToInt32(bufferLength, 0);
 
             // Rejects names that would leave the destination folder.
@@ -121,6 +120,21 @@ namespace Core.Code
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Reads until buffer is full or the stream ends, as one Read may return fewer bytes;
+        /// returns the count read.
+        /// </summary>
+        private static int readFully(GZipStream zipStream, byte[] buffer)
+        {
+            int count = 0;
+            int readedLen = 0;
+            while (count < buffer.Length && (readedLen = zipStream.Read(buffer, count, buffer.Length - count)) != 0)
+            {
+                count += readedLen;
+            }
+            return count;
         }
 
         /// <summary>

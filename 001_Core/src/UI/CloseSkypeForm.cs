@@ -73,12 +73,14 @@ namespace Core.UI
             try
             {
                 // A failure to find or start the client is ignored, and the wait still runs.
-                RegistryKey skypeRegistry = Registry.CurrentUser.OpenSubKey(@"Software\Skype\Phone");
-                // Quoted so a path with spaces stays one file name.
-                string skypePath = "\"" + skypeRegistry.GetValue("SkypePath").ToString() + "\"";
-                string arguments = "  /shutdown";
-                ProcessStartInfo processStartInfo = new ProcessStartInfo(skypePath, arguments);
-                Process.Start(processStartInfo);
+                using (RegistryKey skypeRegistry = Registry.CurrentUser.OpenSubKey(@"Software\Skype\Phone"))
+                {
+                    // Quoted so a path with spaces stays one file name.
+                    string skypePath = "\"" + skypeRegistry.GetValue("SkypePath").ToString() + "\"";
+                    string arguments = "  /shutdown";
+                    ProcessStartInfo processStartInfo = new ProcessStartInfo(skypePath, arguments);
+                    Process.Start(processStartInfo);
+                }
             }
             catch
             {
