@@ -23,9 +23,9 @@ namespace Tests
         {
             Thread thread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 foreach (Action action in _queue.GetConsumingEnumerable())
                 {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                     action();
                 }
             });
