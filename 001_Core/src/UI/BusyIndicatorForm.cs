@@ -11,7 +11,7 @@ namespace Core.UI
     public class BusyIndicatorForm : Form
     {
         private static object _executionResult;
-        private static object _execuptionParam;
+        private static object _executionParam;
         private static OperationDeletage _executionMethod;
         private static BusyIndicatorForm _frmBusyIndicator = new BusyIndicatorForm();
 
@@ -24,11 +24,11 @@ namespace Core.UI
         /// </summary>
         public static object ExecuteActionAsync(OperationDeletage methodToExecute, object param)
         {
-            _execuptionParam = param;
+            _executionParam = param;
             _executionMethod = methodToExecute;
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += beckgroundWorker_DoWork;
-            bw.RunWorkerCompleted += beckgroundWorker_RunWorkerCompleted;
+            bw.DoWork += backgroundWorker_DoWork;
+            bw.RunWorkerCompleted += backgroundWorker_RunWorkerCompleted;
             bw.RunWorkerAsync(param);
             _frmBusyIndicator.ShowDialog();
             // An exception thrown by the method, or returned as its result, is rethrown here.
@@ -45,7 +45,7 @@ namespace Core.UI
             InitializeComponent();
         }
 
-        private static void beckgroundWorker_DoWork(object sender, DoWorkEventArgs e)
+        private static void backgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             if (_executionMethod != null)
             {
@@ -57,7 +57,7 @@ namespace Core.UI
         /// Runs on the starting UI thread inside the modal loop, so closing the form ends
         /// ShowDialog.
         /// </summary>
-        private static void beckgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private static void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (e.Error != null)
             {
