@@ -25,17 +25,17 @@ namespace Core.UI
         private CustomButton btnOk;
         private CustomButton btnCancel;
 
-        private SkypeAccount SkypeLogin { get; set; }
+        private SkypeAccount Account { get; set; }
 
         public CloseSkypeForm(string formCaption, Icon formIcon, SkypeAccount account)
         {
             InitializeComponent();
             Text = formCaption;
             Icon = formIcon;
-            SkypeLogin = account;
+            Account = account;
             // For a Store-app client the automatic option is hidden, and OK takes the right edge
             // that option held: 295+166-79 = 382. Cancel sits at 382-79-6 = 297.
-            if (SkypeLogin != null && SkypeLogin.IsWin8App)
+            if (Account != null && Account.IsWin8App)
             {
                 lblText.Text = SKYPE_WIN8APP_APP_IS_RUNNING;
                 lblTryCloseAutomaticallyText.Visible = false;
@@ -53,7 +53,7 @@ namespace Core.UI
             Close();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnCancel_Click(object sender, EventArgs e)
         {
             DialogResult = DialogResult.Cancel;
             Close();
@@ -160,7 +160,7 @@ namespace Core.UI
             this.btnCancel.TabIndex = 2;
             this.btnCancel.Text = "Cancel";
             this.btnCancel.UseVisualStyleBackColor = true;
-            this.btnCancel.Click += new EventHandler(this.button1_Click);
+            this.btnCancel.Click += new EventHandler(this.btnCancel_Click);
             // 
             // lblText
             // 
