@@ -14,7 +14,7 @@ namespace Core.Code
     public static class ZipHelper
     {
         private const int DEF_BUFFER_SIZE = 4096;
-        private const int DEF_INT_LENGHT = 4;
+        private const int DEF_INT_LENGTH = 4;
 
         public static void AddToZipArchive(string pathToZipFile, List<string> filesToAdd)
         {
@@ -60,12 +60,12 @@ namespace Core.Code
             byte[] bfName = Encoding.UTF8.GetBytes(Path.GetFileName(filePath).ToCharArray());
             int len = bfName.Length;
             // BitConverter uses machine byte order, so reader and writer must share it.
-            zipStream.Write(BitConverter.GetBytes(len), 0, DEF_INT_LENGHT);
+            zipStream.Write(BitConverter.GetBytes(len), 0, DEF_INT_LENGTH);
             zipStream.Write(bfName, 0, bfName.Length);
 
             // Content length is stored as int, so files of 2 GB or more do not fit.
             len = (int)(new FileInfo(filePath).Length);
-            zipStream.Write(BitConverter.GetBytes(len), 0, DEF_INT_LENGHT);
+            zipStream.Write(BitConverter.GetBytes(len), 0, DEF_INT_LENGTH);
 
             using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
@@ -81,7 +81,7 @@ namespace Core.Code
 
         private static bool parseFile(GZipStream zipStream, string destinationDirectoryPath)
         {
-            byte[] bufferLength = new byte[DEF_INT_LENGHT];
+            byte[] bufferLength = new byte[DEF_INT_LENGTH];
             int len = readFully(zipStream, bufferLength);
             // Zero bytes read means the stream has ended and no entry follows.
             if (len == 0)
@@ -102,12 +102,12 @@ namespace Core.Code
 
             using (FileStream newFileStream = File.Create(destinationFilePath))
             {
-                int remainByteCount = 0;
-                while (remainByteCount < fileContentLength)
+                int writtenByteCount = 0;
+                while (writtenByteCount < fileContentLength)
                 {
                     // Reads in chunks of at most 4096 bytes without passing the entry's stated
                     // length into the next entry.
-                    byte[] buffer = new byte[Math.Min(DEF_BUFFER_SIZE, fileContentLength - remainByteCount)];
+                    byte[] buffer = new byte[Math.Min(DEF_BUFFER_SIZE, fileContentLength - writtenByteCount)];
                     int readedLen = zipStream.Read(buffer, 0, buffer.Length);
                     if (readedLen == 0)
                     {
@@ -115,7 +115,7 @@ namespace Core.Code
                     }
                     newFileStream.Write(buffer, 0, readedLen);
 
-                    remainByteCount += readedLen;
+                    writtenByteCount += readedLen;
                 }
             }
 
