@@ -45,8 +45,8 @@ namespace Core.Code
             if (url.Length + paramValue.Length < DEF_MAX_URL_LENGTH)
             {
                 // The first parameter needs '?', later ones '&'.
-                string delimeter = (url.IndexOf('?') < 0) ? "{0}?{1}={2}" : "{0}&{1}={2}"; //whether this is the first param
-                result = string.Format(delimeter, url, paramName, paramValue);
+                string format = (url.IndexOf('?') < 0) ? "{0}?{1}={2}" : "{0}&{1}={2}"; //whether this is the first param
+                result = string.Format(format, url, paramName, paramValue);
             }
             return result;
         }
