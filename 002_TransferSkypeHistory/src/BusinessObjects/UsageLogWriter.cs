@@ -44,20 +44,20 @@ namespace TransferSkypeHistory.BusinessObjects
 
 		public void RegisterEvent(EventTypes eventBit)
 		{
-			Int16 lngCur = 0;
-			// An empty or unparsable entry leaves lngCur at 0, so the first event starts a fresh
-			// set.
-			Int16.TryParse(CurrentLogEntry, out lngCur);
+			Int16 currentEventBits = 0;
+			// An empty or unparsable entry leaves currentEventBits at 0, so the first event starts a
+			// fresh set.
+			Int16.TryParse(CurrentLogEntry, out currentEventBits);
 			// Bits accumulate; e.g. "1" after a backup, then a restore gives 1 | 2 = 3, written as
 			// "3".
-			CurrentLogEntry = ((lngCur) | (Int16)eventBit).ToString("X");
+			CurrentLogEntry = (currentEventBits | (Int16)eventBit).ToString("X");
 		}
 
 		protected override String logHeader()
 		{
 			// Licence order in hex plus the release digit, filled with DEF_BLANC_CHAR to
 			// DEF_HEADER_LENGTH.
-			return fillStringLength((ActivationManager.Instance.GetLicenseOrder().ToString("X")) + DEF_RELEASE_VERSION, DEF_BLANC_CHAR, DEF_HEADER_LENGTH);
+			return fillStringLength(ActivationManager.Instance.GetLicenseOrder().ToString("X") + DEF_RELEASE_VERSION, DEF_BLANC_CHAR, DEF_HEADER_LENGTH);
 		}
 	}
 }
